@@ -1,0 +1,22 @@
+using System.Collections.Generic;
+using Newtonsoft.Json;
+
+namespace GarmeMex.SCIM
+{
+    public class PatchOp
+    {
+        public PatchOp()
+        {
+            Operations = new List<Operation>();
+            Schemas = new List<string>()
+            {
+                "urn:ietf:params:scim:api:messages:2.0:PatchOp"
+            };
+        }
+
+        [JsonProperty("Operations")]
+        public IList<Operation> Operations { get; set; }
+        [JsonProperty("schemas")]
+        public IList<string> Schemas { get; set; }
+    }
+}

@@ -1,0 +1,52 @@
+using System.Collections.Generic;
+using Newtonsoft.Json;
+
+namespace GarmeMex.SCIM
+{
+    public class User
+    {
+        public User()
+        {
+            Name = new Name();
+            Emails = new List<Email>();
+            Schemas = new List<string>() {"urn:ietf:params:scim:schemas:core:2.0:User"};
+        }
+
+        [JsonProperty("id", NullValueHandling = NullValueHandling.Ignore)]
+        public string Id { get; set; }
+        [JsonProperty("externalId", NullValueHandling = NullValueHandling.Ignore)]
+        public string ExternalId { get; set; }
+        [JsonProperty("active")]
+        public bool Active { get; set; }
+        [JsonProperty("userName")]
+        public string UserName { get; set; }
+        [JsonProperty("displayName")]
+        public string DisplayName { get; set; }
+        [JsonProperty("name")]
+        public Name Name { get; set; }
+        [JsonProperty("emails")]
+        public List<Email> Emails { get; set; }
+        [JsonProperty("phoneNumbers", NullValueHandling = NullValueHandling.Ignore)]
+        public List<PhoneNumber> PhoneNumbers { get; set; }
+        [JsonProperty("title", NullValueHandling = NullValueHandling.Ignore)]
+        public string Title { get; set; }
+        [JsonProperty(
+            "urn:ietf:params:scim:schemas:extension:yandex360:2.0:User",
+            NullValueHandling = NullValueHandling.Ignore)]
+        public Yandex360UserExtension Yandex360Extension { get; set; }
+        [JsonProperty(
+            "urn:ietf:params:scim:schemas:extension:enterprise:2.0:User",
+            NullValueHandling = NullValueHandling.Ignore)]
+        public EnterpriseUserExtension EnterpriseExtension { get; set; }
+        [JsonProperty("schemas")]
+        public List<string> Schemas { get; set; }
+
+        public void AddSchema(string schemaName)
+        {
+            if (!Schemas.Contains(schemaName))
+            {
+                Schemas.Add(schemaName);
+            }
+        }
+    }
+}

@@ -1,0 +1,180 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Text.RegularExpressions;
+
+namespace GarmeMex
+{
+    public sealed class AppUpdateAvailableArgs : EventArgs
+    {
+        public Version Version { get; set; }
+        public string InstallerPath { get; set; }
+    }
+
+    public sealed class UpdateManager : IDisposable
+    {
+        public static string TempFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "A30F01C0-637B-47CC-9E3B-DB50E0967B5B");
+        public static readonly string TargetFilePath = System.IO.Path.Combine(TempFolder, "GarmeMexSetup.msi");
+        private static readonly GarmeMex.Logger logger = new GarmeMex.Logger("UPDATE_MANAGER");
+
+        private readonly bool _allowAlphaBuilds;
+        private readonly GarmeMex.IHttpClient _httpClient;
+        private const string RestUrlForUpdate = "https://cloud-api.yandex.net/v1/adscim/win/installer";
+
+        private GarmeMex.SimpleTaskQueue _taskQueue;
+        private System.Timers.Timer _updateCheckTimer;
+
+        public event EventHandler<AppUpdateAvailableArgs> AppUpdateAvailable;
+
+        public UpdateManager(bool allowAlphaBuilds, GarmeMex.IHttpClient httpClient = null)
+        {
+            _httpClient = httpClient ?? new GarmeMex.HttpClient();
+            _allowAlphaBuilds = allowAlphaBuilds;
+        }
+
+        public void Start()
+        {
+            if (_taskQueue != null)
+                return;
+
+            _taskQueue = new GarmeMex.SimpleTaskQueue("UpdateManager.Work");
+            _taskQueue.AddTask(DoStart);
+        }
+
+        public void Dispose()
+        {
+            _updateCheckTimer?.Stop();
+            _updateCheckTimer?.Close();
+            _taskQueue?.Dispose();
+        }
+
+        private void DoStart()
+        {
+            Thread.Sleep(250);
+
+            CheckUpdate();
+
+            _updateCheckTimer = new System.Timers.Timer(3600 * 1000);
+            _updateCheckTimer.Elapsed += OnUpdateCheckTimeout;
+            _updateCheckTimer.AutoReset = true;
+            _updateCheckTimer.Enabled = true;
+        }
+
+        private void OnUpdateCheckTimeout(Object source, System.Timers.ElapsedEventArgs e)
+        {
+            _taskQueue.AddTask(CheckUpdate);
+        }
+
+        public void CheckUpdate()
+        {
+            var url = $"{RestUrlForUpdate}?build={(_allowAlphaBuilds ? "alpha" : "stable")}";
+            var request = _httpClient.CreateRequest(url);
+            request.UserAgent = GarmeMex.ServiceSettings.UserAgent();
+            request.Method = "GET";
+
+            try
+            {
+                string body;
+                using (var response = request.GetResponse())
+                {
+                    body = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
+                    int httpStatus = (int)response.StatusCode;
+                    if (httpStatus < 200 || httpStatus > 299)
+                    {
+                        logger.Error(string.Format(
+                            "Wrong http-status code: {0}; body: {1}",
+                            httpStatus,
+                            body));
+                        return;
+                    }
+                }
+
+                logger.Verbose("Response is successful");
+
+                string version = ExtractDataRudely(body, "version");
+                string downloadUrl = ExtractDataRudely(body, "file");
+
+                if (string.IsNullOrEmpty(version) || string.IsNullOrEmpty(downloadUrl))
+                {
+                    logger.Error("Version and file URL can't be extracted from response");
+                    return;
+                }
+
+                if (!System.Version.TryParse(version, out var newVersion))
+                {
+                    logger.Error("Invalid value of 'Version' property");
+                    return;
+                }
+
+                if (GarmeMex.ServiceSettings.Version() >= newVersion)
+                {
+                    return;
+                }
+
+                logger.Info($"A new version has been found: {newVersion}");
+                logger.Verbose("Downloading...");
+
+                Directory.CreateDirectory(TempFolder);
+
+                request = _httpClient.CreateRequest(downloadUrl);
+                request.Method = "GET";
+                using (var response = request.GetResponse())
+                {
+                    var httpStatus = (int)response.StatusCode;
+                    if (httpStatus < 200 || httpStatus > 299)
+                    {
+                        logger.Error("File can't be downloaded. " + string.Format(
+                            "Wrong http-status code: {0}; body: {1}",
+                            httpStatus,
+                            body));
+                        return;
+                    }
+
+                    logger.Verbose(string.Format("Status: {0}", httpStatus));
+                    try
+                    {
+                        using (var input = response.GetResponseStream())
+                        using (var output = File.Open(TargetFilePath, FileMode.Create, FileAccess.Write, FileShare.Read))
+                        {
+                            input.CopyTo(output);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        logger.Error("File can't be downloaded. Error: " + e.Message);
+                        return;
+                    }
+                }
+
+                logger.Info("File downloaded to " + TargetFilePath);
+                AppUpdateAvailable?.Invoke(null, new AppUpdateAvailableArgs()
+                {
+                    InstallerPath = TargetFilePath,
+                    Version = newVersion
+                });
+            }
+            catch (Exception e)
+            {
+                logger.Error("Failed to check for update: " + e.Message);
+            }
+        }
+
+        private static string ExtractDataRudely(string data, string key)
+        {
+            var pattern = $"\"{key}\":\"([^\"]*)\"";
+            var matches = Regex.Matches(data, pattern);
+            if (matches.Count != 1)
+            {
+                return "";
+            }
+
+            var groups = matches[0].Groups;
+            if (groups.Count == 2)
+            {
+                return groups[1].Value;
+            }
+
+            return "";
+        }
+    }
+}
