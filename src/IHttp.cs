@@ -5,6 +5,15 @@ using System.Net;
 namespace GarmeMex
 {
     /// <summary>
+    /// Interface to encapsulate creating requests, used for abstracting away the concrete implementation.
+    /// Allows easier testing.
+    /// </summary>
+    public interface IHttpClient
+    {
+        IHttpRequest CreateRequest(string url);
+    }
+
+    /// <summary>
     /// Interface to encapsulate creating HttpWebRequests, used for abstracting away the concrete implementation.
     /// Allows easier testing.
     /// </summary>
