@@ -214,6 +214,7 @@ namespace GarmeMex
         public List<string> GroupEmailADPropertyNames_ = new List<string> { "mail" };
 
         public bool AutoUpdate_ = true;
+        public string UpdateUrl_ = "https://cloud-api.yandex.net/v1/adscim/win/installer";
 
         /// <summary>
         /// Builds a single line in the form {ADConfig:Key=Value;...}, using the same key names as
@@ -452,6 +453,7 @@ namespace GarmeMex
             setOptionalValueFromDictionary(ref fileProperties, dict, verboseLogSetting_, ref config.VerboseLog_);
             setOptionalValueFromDictionary(ref fileProperties, dict, autoUpdateSetting_, ref config.AutoUpdate_);
             setOptionalValueFromDictionary(ref fileProperties, dict, allowAlphaBuildsSetting_, ref config.AllowAlphaBuilds_);
+            setOptionalValueFromDictionary(ref fileProperties, dict, updateUrlSetting_, ref config.UpdateUrl_, false);
             setOptionalValueFromDictionary(ref fileProperties, dict, ignoreUsernameDomainSetting_, ref config.IgnoreUsernameDomain_);
             setOptionalValueFromDictionary(ref fileProperties, dict, ignoreUserEmailChangeSetting_, ref config.IgnoreUserEmailChange_);
             setOptionalValueFromDictionary(ref fileProperties, dict, enableAliasesSetting_, ref config.EnableAliases);
@@ -593,6 +595,7 @@ RequiredProperty = mail
         private static string verboseLogSetting_ = "VerboseLog";
         private static string autoUpdateSetting_ = "AutoUpdate";
         private static string allowAlphaBuildsSetting_ = "AllowAlphaBuilds";
+        private static string updateUrlSetting_ = "UpdateUrl";
         private static string ignoreUsernameDomainSetting_ = "IgnoreUsernameDomain";
         private static string ignoreUserEmailChangeSetting_ = "IgnoreUserEmailChange";
         private static string enableGroupsSetting_ = "EnableGroups";

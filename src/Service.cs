@@ -127,7 +127,7 @@ namespace GarmeMex
 
             if (_config.AutoUpdate_)
             {
-                _updateManager = new UpdateManager(_config.AllowAlphaBuilds_, null);
+                _updateManager = new UpdateManager(_config.AllowAlphaBuilds_, _config.UpdateUrl_, null);
                 _updateManager.AppUpdateAvailable += OnAppUpdateAvailable;
                 _updateManager.Start();
             }

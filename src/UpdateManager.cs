@@ -19,15 +19,16 @@ namespace GarmeMex
 
         private readonly bool _allowAlphaBuilds;
         private readonly GarmeMex.IHttpClient _httpClient;
-        private const string RestUrlForUpdate = "https://cloud-api.yandex.net/v1/adscim/win/installer";
+        private readonly string _restUrlForUpdate;
 
         private GarmeMex.SimpleTaskQueue _taskQueue;
         private System.Timers.Timer _updateCheckTimer;
 
         public event EventHandler<AppUpdateAvailableArgs> AppUpdateAvailable;
 
-        public UpdateManager(bool allowAlphaBuilds, GarmeMex.IHttpClient httpClient = null)
+        public UpdateManager(bool allowAlphaBuilds, string restUrlForUpdate, GarmeMex.IHttpClient httpClient = null)
         {
+            _restUrlForUpdate = restUrlForUpdate;
             _httpClient = httpClient ?? new GarmeMex.HttpClient();
             _allowAlphaBuilds = allowAlphaBuilds;
         }
@@ -67,7 +68,7 @@ namespace GarmeMex
 
         public void CheckUpdate()
         {
-            var url = $"{RestUrlForUpdate}?build={(_allowAlphaBuilds ? "alpha" : "stable")}";
+            var url = $"{_restUrlForUpdate}?build={(_allowAlphaBuilds ? "alpha" : "stable")}";
             var request = _httpClient.CreateRequest(url);
             request.UserAgent = GarmeMex.ServiceSettings.UserAgent();
             request.Method = "GET";

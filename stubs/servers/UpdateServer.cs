@@ -1,0 +1,134 @@
+// Stand-in for the update server that GarmeMex.UpdateManager asks for new installers. GET
+// {prefix}?build=stable or ?build=alpha answers {"version":"...","file":"..."} for the newest
+// installer in {folder}/{build}/ (the version is the last '-' part of the file name, as in
+// GarmeMexSetup-2.0.0.0.msi), and GET {prefix}{build}/{file name} serves that file.
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace GarmeMex.Stubs
+{
+    public class UpdateServer : IDisposable
+    {
+        private static readonly string[] Channels = { "stable", "alpha" };
+
+        private readonly HttpListener _listener = new HttpListener();
+        private readonly Uri _prefix;
+        private readonly string _folder;
+        private Thread _thread;
+
+        public UpdateServer(string prefix, string folder)
+        {
+            _listener.Prefixes.Add(prefix);
+            _prefix = new Uri(prefix);
+            _folder = folder;
+        }
+
+        public void Start()
+        {
+            _listener.Start();
+            _thread = new Thread(Serve) { IsBackground = true };
+            _thread.Start();
+        }
+
+        public void Stop()
+        {
+            _listener.Close();
+        }
+
+        public void Dispose()
+        {
+            Stop();
+        }
+
+        private void Serve()
+        {
+            while (true)
+            {
+                HttpListenerContext context;
+                try
+                {
+                    context = _listener.GetContext();
+                }
+                catch (Exception)
+                {
+                    // The listener was closed by Stop.
+                    return;
+                }
+
+                try
+                {
+                    Handle(context.Request, context.Response);
+                }
+                catch (Exception e)
+                {
+                    Reply(context.Response, 500, "text/plain", Encoding.UTF8.GetBytes(e.Message));
+                }
+            }
+        }
+
+        private void Handle(HttpListenerRequest request, HttpListenerResponse response)
+        {
+            var path = request.Url.AbsolutePath;
+            var segments = path.Substring(Math.Min(_prefix.AbsolutePath.Length, path.Length)).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            if (request.HttpMethod != "GET")
+            {
+                Reply(response, 405, "text/plain", Encoding.UTF8.GetBytes("Method not allowed"));
+            }
+            else if (segments.Length == 0 && Channels.Contains(request.QueryString["build"]))
+            {
+                var channel = request.QueryString["build"];
+                var newest = Directory.GetFiles(Path.Combine(_folder, channel))
+                    .Select(file => new { Name = Path.GetFileName(file), Version = VersionOf(file) })
+                    .Where(file => file.Version != null)
+                    .OrderByDescending(file => file.Version)
+                    .FirstOrDefault();
+                if (newest == null)
+                {
+                    Reply(response, 404, "text/plain", Encoding.UTF8.GetBytes("No installer for " + channel));
+                    return;
+                }
+
+                var answer = new JObject
+                {
+                    ["version"] = newest.Version.ToString(),
+                    ["file"] = new Uri(_prefix, channel + "/" + Uri.EscapeDataString(newest.Name)).AbsoluteUri,
+                };
+                Reply(response, 200, "application/json", Encoding.UTF8.GetBytes(answer.ToString(Formatting.None)));
+            }
+            else if (segments.Length == 2 && Channels.Contains(segments[0]) &&
+                     File.Exists(Path.Combine(_folder, segments[0], segments[1])))
+            {
+                Reply(response, 200, "application/octet-stream", File.ReadAllBytes(Path.Combine(_folder, segments[0], segments[1])));
+            }
+            else
+            {
+                Reply(response, 404, "text/plain", Encoding.UTF8.GetBytes("Not found"));
+            }
+        }
+
+        /// <summary>
+        /// GarmeMexSetup-2.0.0.0.msi gives 2.0.0.0; a name without a version after its last '-'
+        /// gives null.
+        /// </summary>
+        private static Version VersionOf(string file)
+        {
+            var name = Path.GetFileNameWithoutExtension(file);
+            return Version.TryParse(name.Substring(name.LastIndexOf('-') + 1), out var version) ? version : null;
+        }
+
+        private static void Reply(HttpListenerResponse response, int status, string contentType, byte[] body)
+        {
+            response.StatusCode = status;
+            response.ContentType = contentType;
+            response.ContentLength64 = body.Length;
+            response.OutputStream.Write(body, 0, body.Length);
+            response.Close();
+        }
+    }
+}
