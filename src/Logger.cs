@@ -26,6 +26,7 @@ namespace GarmeMex
         {
             lock (_locker)
             {
+                Write("INFO", "LOG", "log closed");
                 _path = null;
             }
         }

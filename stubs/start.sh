@@ -34,4 +34,20 @@ sleep 1
 
 export PATH="$ROOT/stubs:$PATH"
 echo "GarmeMex log: $LOG"
-mono-service --no-daemon -l:/tmp/garmemex.lock "$EXE" -c "$CONFIG" -l "$LOG"
+touch "$LOG"
+FROM=$(($(stat -c %s "$LOG") + 1))
+# mono-service leaves its lock file behind when killed, and then refuses to start: clear it.
+rm -f /tmp/garmemex.lock
+mono-service --no-daemon -l:/tmp/garmemex.lock "$EXE" -c "$CONFIG" -l "$LOG" &
+SERVICE=$!
+# Ctrl+C reaches the script only: stop the service as the service manager would, with SIGTERM.
+trap 'kill -TERM $SERVICE' INT TERM
+# A service that stopped itself (the pipe's "shutdown") leaves mono-service waiting for a signal;
+# its closed log tells that OnStop has run.
+while kill -0 $SERVICE 2>/dev/null; do
+    if tail -c +$FROM "$LOG" | grep -q '\[LOG\] log closed'; then
+        kill -KILL $SERVICE
+    fi
+    sleep 1
+done
+wait $SERVICE || true

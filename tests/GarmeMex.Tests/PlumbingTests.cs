@@ -24,10 +24,11 @@ namespace GarmeMex.Tests
             logger.Warn("after shutdown");
 
             var lines = File.ReadAllLines(path);
-            Assert.Equal(3, lines.Length);
+            Assert.Equal(4, lines.Length);
             Assert.EndsWith("[INFO] [TAG] {ADConfig:A=1}", lines[0]);
             Assert.EndsWith("[ERROR] [TAG] value 42", lines[1]);
             Assert.EndsWith("[VERBOSE] [TAG] shown", lines[2]);
+            Assert.EndsWith("[INFO] [LOG] log closed", lines[3]);
         }
 
         [Fact]
