@@ -391,7 +391,7 @@ namespace GarmeMex
 
         private bool DeleteScimContact(SharedContact contact)
         {
-            logger.Info($"Delete contact: {contact}");
+            logger.Info($"Delete contact: {ToString(contact)}");
             _scimClient.DeleteResource("SharedContact", contact.Id);
             return true;
         }
