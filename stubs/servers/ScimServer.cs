@@ -7,19 +7,17 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace GarmeMex.Stubs
 {
-    public class ScimServer : IDisposable
+    public class ScimServer : StandInServer
     {
         private const string ListResponseSchema = "urn:ietf:params:scim:api:messages:2.0:ListResponse";
         private const string ErrorSchema = "urn:ietf:params:scim:api:messages:2.0:Error";
         private const string DomainSchema = "urn:ietf:params:scim:schemas:extension:yandex360:2.0:Domain";
 
-        private readonly HttpListener _listener = new HttpListener();
         private readonly string _basePath;
         private readonly string _token;
         private readonly object _lock = new object();
@@ -30,11 +28,10 @@ namespace GarmeMex.Stubs
             { "SharedContact", new List<JObject>() },
             { "Domains", new List<JObject>() },
         };
-        private Thread _thread;
 
         public ScimServer(string prefix, string token, IEnumerable<string> domains)
+            : base(prefix)
         {
-            _listener.Prefixes.Add(prefix);
             _basePath = new Uri(prefix).AbsolutePath;
             _token = token;
             foreach (var name in domains)
@@ -49,50 +46,12 @@ namespace GarmeMex.Stubs
             }
         }
 
-        public void Start()
+        protected override void Fail(HttpListenerResponse response, Exception e)
         {
-            _listener.Start();
-            _thread = new Thread(Serve) { IsBackground = true };
-            _thread.Start();
+            Reply(response, 400, Error(400, e.Message));
         }
 
-        public void Stop()
-        {
-            _listener.Close();
-        }
-
-        public void Dispose()
-        {
-            Stop();
-        }
-
-        private void Serve()
-        {
-            while (true)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = _listener.GetContext();
-                }
-                catch (Exception)
-                {
-                    // The listener was closed by Stop.
-                    return;
-                }
-
-                try
-                {
-                    Handle(context);
-                }
-                catch (Exception e)
-                {
-                    Reply(context.Response, 400, Error(400, e.Message));
-                }
-            }
-        }
-
-        private void Handle(HttpListenerContext context)
+        protected override void Handle(HttpListenerContext context)
         {
             var request = context.Request;
             var response = context.Response;

@@ -7,73 +7,34 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace GarmeMex.Stubs
 {
-    public class UpdateServer : IDisposable
+    public class UpdateServer : StandInServer
     {
         private static readonly string[] Channels = { "stable", "alpha" };
 
-        private readonly HttpListener _listener = new HttpListener();
         private readonly Uri _prefix;
         private readonly string _folder;
-        private Thread _thread;
 
         public UpdateServer(string prefix, string folder)
+            : base(prefix)
         {
-            _listener.Prefixes.Add(prefix);
             _prefix = new Uri(prefix);
             _folder = folder;
         }
 
-        public void Start()
+        protected override void Fail(HttpListenerResponse response, Exception e)
         {
-            _listener.Start();
-            _thread = new Thread(Serve) { IsBackground = true };
-            _thread.Start();
+            Reply(response, 500, "text/plain", Encoding.UTF8.GetBytes(e.Message));
         }
 
-        public void Stop()
+        protected override void Handle(HttpListenerContext context)
         {
-            _listener.Close();
-        }
-
-        public void Dispose()
-        {
-            Stop();
-        }
-
-        private void Serve()
-        {
-            while (true)
-            {
-                HttpListenerContext context;
-                try
-                {
-                    context = _listener.GetContext();
-                }
-                catch (Exception)
-                {
-                    // The listener was closed by Stop.
-                    return;
-                }
-
-                try
-                {
-                    Handle(context.Request, context.Response);
-                }
-                catch (Exception e)
-                {
-                    Reply(context.Response, 500, "text/plain", Encoding.UTF8.GetBytes(e.Message));
-                }
-            }
-        }
-
-        private void Handle(HttpListenerRequest request, HttpListenerResponse response)
-        {
+            var request = context.Request;
+            var response = context.Response;
             var path = request.Url.AbsolutePath;
             var segments = path.Substring(Math.Min(_prefix.AbsolutePath.Length, path.Length)).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
             if (request.HttpMethod != "GET")
