@@ -159,6 +159,19 @@ namespace GarmeMex.Tests
         }
 
         [Fact]
+        public void IgnoreUsernameDomainMatchesLoginsAcrossDomains()
+        {
+            var config = Config("IgnoreUsernameDomain=true");
+            new Client(ClientOptions.Create(config)).CreateResource("Users", new User { UserName = "IVANOV@old.example", Active = true });
+
+            var scim = Sync(config);
+
+            Assert.Equal(4, scim.Users.Count);
+            var ivanov = scim.Users.Single(x => x.UserName == "IVANOV@old.example");
+            Assert.Equal("Engineer", ivanov.Title);
+        }
+
+        [Fact]
         public void DryRunSendsNoWrite()
         {
             var scim = Sync(Config("EnableGroups=true", "EnableContacts=True", "DryRun=true"));
