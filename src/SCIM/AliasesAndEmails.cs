@@ -88,15 +88,15 @@ namespace GarmeMex.SCIM
 
             if (aliasesDomains != null)
             {
-                var aliases = aliasesAndEmails.GetAliases().Select(x => x.Login).ToList();
+                var adAliases = aliasesAndEmails.GetAliases();
+                var aliases = adAliases.Select(x => x.Login).ToList();
                 var scimAliases = (scimUser.Yandex360Extension?.Aliases ?? new List<Alias>()).Select(x => x.Login).ToList();
                 if (aliases.Count != scimAliases.Count ||
                     !new HashSet<string>(aliases, StringComparer.OrdinalIgnoreCase).SetEquals(scimAliases))
                 {
                     yield return new Patch()
                     {
-                        Operation = new Operation("replace", SchemaIdentifiers.Y360User + ".aliases",
-                            aliasesAndEmails.GetAliases()),
+                        Operation = new Operation("replace", SchemaIdentifiers.Y360User + ".aliases", adAliases),
                         Description = $"aliases: [{ToString(scimAliases)}] -> [{ToString(aliases)}]"
                     };
                 }
