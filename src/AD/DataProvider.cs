@@ -72,7 +72,7 @@ namespace GarmeMex.AD
 
         private User ReadUser(SearchResult r)
         {
-            string missing = _config.RequiredProperties_.FirstOrDefault(x => Values(r, x).Count == 0);
+            string missing = _config.RequiredProperties_.FirstOrDefault(x => x != ADConfig.PropertyNameNone && Values(r, x).Count == 0);
             if (missing != null)
             {
                 logger.Warn($"Skip user {r.Path}: it has no {missing}");
@@ -142,10 +142,11 @@ namespace GarmeMex.AD
 
         /// <summary>
         /// The values of the first attribute in names that has any; null when none has.
+        /// ADConfig.PropertyNameNone names no attribute and is skipped.
         /// </summary>
         private static List<string> FirstValues(SearchResult r, IEnumerable<string> names)
         {
-            return names.Select(x => Values(r, x)).FirstOrDefault(x => x.Count > 0);
+            return names.Where(x => x != ADConfig.PropertyNameNone).Select(x => Values(r, x)).FirstOrDefault(x => x.Count > 0);
         }
 
         private static string First(SearchResult r, IEnumerable<string> names) => FirstValues(r, names)?[0];

@@ -77,6 +77,16 @@ namespace GarmeMex.Tests
             Assert.Equal(5, Read(c => c.RequiredProperties_ = new[] { "userPrincipalName" }.ToList()).Users.Count);
             Assert.Equal(new[] { "ivanov@garmemex.local" },
                 Read(c => c.RequiredProperties_ = new[] { "mail", "middleName" }.ToList()).Users.Select(x => x.LoginName));
+
+            // "-" names no attribute: it requires nothing and leaves its field empty.
+            var none = Read(c =>
+            {
+                c.RequiredProperties_ = new[] { ADConfig.PropertyNameNone }.ToList();
+                c.TitleADPropertyNames_ = new[] { ADConfig.PropertyNameNone }.ToList();
+            }).Users;
+            Assert.Equal(5, none.Count);
+            Assert.Contains(none, x => x.LoginName == "sidorov@garmemex.local");
+            Assert.Null(none.Single(x => x.LoginName.StartsWith("ivanov")).Title);
         }
 
         [Fact]
