@@ -18,7 +18,6 @@ namespace GarmeMex.Stubs
         private const string ErrorSchema = "urn:ietf:params:scim:api:messages:2.0:Error";
         private const string DomainSchema = "urn:ietf:params:scim:schemas:extension:yandex360:2.0:Domain";
 
-        private readonly string _basePath;
         private readonly string _token;
         private readonly object _lock = new object();
         private readonly Dictionary<string, List<JObject>> _store = new Dictionary<string, List<JObject>>
@@ -32,7 +31,6 @@ namespace GarmeMex.Stubs
         public ScimServer(string prefix, string token, IEnumerable<string> domains)
             : base(prefix)
         {
-            _basePath = new Uri(prefix).AbsolutePath;
             _token = token;
             foreach (var name in domains)
             {
@@ -61,8 +59,7 @@ namespace GarmeMex.Stubs
                 return;
             }
 
-            var path = request.Url.AbsolutePath;
-            var segments = path.Substring(Math.Min(_basePath.Length, path.Length)).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            var segments = Segments(request);
             if (segments.Length == 0 || segments.Length > 2 || !_store.ContainsKey(segments[0]))
             {
                 Reply(response, 404, Error(404, "Unknown resource type"));
@@ -239,15 +236,8 @@ namespace GarmeMex.Stubs
 
         private static void Reply(HttpListenerResponse response, int status, JToken body)
         {
-            response.StatusCode = status;
-            if (body != null)
-            {
-                var bytes = Encoding.UTF8.GetBytes(body.ToString(Formatting.None));
-                response.ContentType = "application/scim+json";
-                response.ContentLength64 = bytes.Length;
-                response.OutputStream.Write(bytes, 0, bytes.Length);
-            }
-            response.Close();
+            Reply(response, status, "application/scim+json",
+                body == null ? null : Encoding.UTF8.GetBytes(body.ToString(Formatting.None)));
         }
     }
 }

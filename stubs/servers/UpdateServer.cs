@@ -35,8 +35,7 @@ namespace GarmeMex.Stubs
         {
             var request = context.Request;
             var response = context.Response;
-            var path = request.Url.AbsolutePath;
-            var segments = path.Substring(Math.Min(_prefix.AbsolutePath.Length, path.Length)).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+            var segments = Segments(request);
             if (request.HttpMethod != "GET")
             {
                 Reply(response, 405, "text/plain", Encoding.UTF8.GetBytes("Method not allowed"));
@@ -81,15 +80,6 @@ namespace GarmeMex.Stubs
         {
             var name = Path.GetFileNameWithoutExtension(file);
             return Version.TryParse(name.Substring(name.LastIndexOf('-') + 1), out var version) ? version : null;
-        }
-
-        private static void Reply(HttpListenerResponse response, int status, string contentType, byte[] body)
-        {
-            response.StatusCode = status;
-            response.ContentType = contentType;
-            response.ContentLength64 = body.Length;
-            response.OutputStream.Write(body, 0, body.Length);
-            response.Close();
         }
     }
 }
