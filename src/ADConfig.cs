@@ -771,8 +771,9 @@ RequiredProperty = mail
 
                 if (strings.Count > 0)
                 {
-                    if (Enum.TryParse(strings.Last(), true, out targetValue))
+                    if (Enum.TryParse(strings.Last(), true, out EnableFeature value))
                     {
+                        targetValue = value;
                         fileProperties.Remove(keyUpper);
 
                         logger.Info($"read property {key}={targetValue}");
@@ -806,8 +807,9 @@ RequiredProperty = mail
 
                 if (strings.Count > 0)
                 {
-                    if (bool.TryParse(strings.Last(), out targetValue))
+                    if (bool.TryParse(strings.Last(), out bool value))
                     {
+                        targetValue = value;
                         fileProperties.Remove(keyUpper);
 
                         logger.Info($"read property {key}={targetValue}");

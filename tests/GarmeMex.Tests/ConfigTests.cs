@@ -40,6 +40,12 @@ namespace GarmeMex.Tests
             Assert.Contains("ADsPath.Password=<not empty>", config.ToString());
             Assert.DoesNotContain("GroupsFilter", config.ToString());
             Assert.Null(ADConfig.LoadFromFile(path + ".missing"));
+
+            // An unparsable value keeps the default.
+            File.WriteAllText(path, "DryRun=yes\nEnableContacts=maybe");
+            config = ADConfig.LoadFromFile(path);
+            Assert.True(config.DryRun_);
+            Assert.Equal(ADConfig.EnableFeature.False, config.EnableContacts);
         }
 
         [Fact]
