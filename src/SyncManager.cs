@@ -361,7 +361,7 @@ namespace GarmeMex
             if (!AreFieldsEqual(address, scimContact.Address))
             {
                 opsList.Add(new Operation("replace", "address", address));
-                logBuilder.Add($"address: {scimContact.Address.Replace("\n", "\\n")} -> {address.Replace("\n", "\\n")}");
+                logBuilder.Add($"address: {scimContact.Address?.Replace("\n", "\\n")} -> {address.Replace("\n", "\\n")}");
             }
             List<PhoneNumber> adPhoneNumbers = CreateScimPhoneNumberList(adContact);
             if (!AreFieldsEqual(adPhoneNumbers, scimContact.PhoneNumbers, true))

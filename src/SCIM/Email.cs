@@ -27,7 +27,7 @@ namespace GarmeMex.SCIM
 
         public override int GetHashCode()
         {
-            return Value.ToLower().GetHashCode() ^ Type.GetHashCode() ^ Primary.GetHashCode();
+            return Value.ToLower().GetHashCode() ^ (Type?.GetHashCode() ?? 0) ^ Primary.GetHashCode();
         }
     }
 }

@@ -128,7 +128,11 @@ namespace GarmeMex.Tests
         [Fact]
         public void ContactsAreAddedAndClearRemovesThem()
         {
-            var scim = Sync(Config("EnableContacts=True"));
+            // A contact stored with no address gets the directory's.
+            var config = Config("EnableContacts=True");
+            new Client(ClientOptions.Create(config)).CreateResource("SharedContact",
+                new SharedContact { ExternalId = "9a4f2e60-2222-4b3c-9d4e-000000000002" });
+            var scim = Sync(config);
 
             Assert.Equal(2, scim.Contacts.Count);
             var volkova = scim.Contacts.Single(x => x.Name.FamilyName == "Volkova");
@@ -184,7 +188,14 @@ namespace GarmeMex.Tests
         [Fact]
         public void IgnoreUserEmailChangeKeepsEmails()
         {
-            Sync(Config());
+            // An email stored without a type is replaced by the typed one.
+            var config = Config();
+            new Client(ClientOptions.Create(config)).CreateResource("Users", new User
+            {
+                UserName = "ivanov@garmemex.local", Active = true,
+                Emails = new System.Collections.Generic.List<Email> { new Email { Value = "ivanov@garmemex.local" } }
+            });
+            Assert.Equal("work", UserOf(Sync(config), "ivanov").Emails.Single().Type);
             _ldap.Modify($"dn: {Ivanov}\nchangetype: modify\nreplace: mail\nmail: ivan.ivanov@garmemex.local\n");
 
             var scim = Sync(Config("IgnoreUserEmailChange=true"));
