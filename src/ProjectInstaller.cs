@@ -44,6 +44,7 @@ namespace GarmeMex
             }
             else
             {
+                this.serviceProcessInstaller.Account = ServiceAccount.User;
                 this.serviceProcessInstaller.Username = this.Context.Parameters["Username"];
                 this.serviceProcessInstaller.Password = this.Context.Parameters["Password"];
             }
@@ -66,8 +67,10 @@ namespace GarmeMex
             base.OnAfterInstall(savedState);
             createConfigFile();
 
-            var sc = new ServiceController(serviceInstaller.ServiceName);
-            sc.Start();
+            using (var sc = new ServiceController(serviceInstaller.ServiceName))
+            {
+                sc.Start();
+            }
         }
 
 

@@ -1,5 +1,9 @@
 using System;
+using System.Collections;
+using System.Configuration.Install;
 using System.IO;
+using System.Linq;
+using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using System.Threading;
 using GarmeMex.Stubs;
@@ -89,6 +93,21 @@ namespace GarmeMex.Tests
                 ProjectInstaller.shutdownLaunchedProcess();
                 Assert.True(service.Stopped.Wait(30000));
             }
+        }
+
+        [Fact]
+        public void InstallRunsAsTheGivenAccountElseLocalSystem()
+        {
+            ServiceAccount AccountAfterInstall(params string[] parameters)
+            {
+                var installer = new ProjectInstaller { Context = new InstallContext(null, parameters) };
+                // Mono's Installer.Install registers nothing; the account is chosen before it.
+                installer.Install(new Hashtable());
+                return installer.Installers.OfType<ServiceProcessInstaller>().Single().Account;
+            }
+
+            Assert.Equal(ServiceAccount.User, AccountAfterInstall("Username=svc", "Password=pw"));
+            Assert.Equal(ServiceAccount.LocalSystem, AccountAfterInstall("Username=svc"));
         }
     }
 }
