@@ -12,12 +12,14 @@ namespace GarmeMex
 
     /// <summary>
     /// Listens on a named pipe on a background thread, so it never keeps the process alive, and
-    /// raises PipeMessage with the text of each connection.
+    /// raises PipeMessage with the text of each connection, until it is disposed.
     /// </summary>
-    public class PipeServer
+    public class PipeServer : IDisposable
     {
         private static readonly Logger logger = new Logger("PIPE");
         private readonly string _name;
+        private NamedPipeServerStream _pipe;
+        private volatile bool _disposed;
 
         public event EventHandler<PipeMessageArgs> PipeMessage;
 
@@ -29,12 +31,12 @@ namespace GarmeMex
 
         private void Listen()
         {
-            while (true)
+            while (!_disposed)
             {
                 try
                 {
                     string data;
-                    using (var pipe = new NamedPipeServerStream(_name, PipeDirection.In))
+                    using (var pipe = _pipe = new NamedPipeServerStream(_name, PipeDirection.In))
                     {
                         pipe.WaitForConnection();
                         data = new StreamReader(pipe).ReadToEnd();
@@ -43,10 +45,20 @@ namespace GarmeMex
                 }
                 catch (Exception e)
                 {
+                    if (_disposed)
+                    {
+                        return;
+                    }
                     logger.Error("pipe error: " + e.Message);
                     Thread.Sleep(1000);
                 }
             }
+        }
+
+        public void Dispose()
+        {
+            _disposed = true;
+            _pipe?.Dispose();
         }
     }
 

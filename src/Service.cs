@@ -158,6 +158,7 @@ namespace GarmeMex
             _syncCore?.Shutdown();
             _syncCore?.Dispose();
             _updateManager?.Dispose();
+            _pipeServer?.Dispose();
             LogManager.Shutdown();
         }
 

@@ -44,9 +44,9 @@ namespace GarmeMex
 
         public void Dispose()
         {
+            _taskQueue?.Dispose();
             _updateCheckTimer?.Stop();
             _updateCheckTimer?.Close();
-            _taskQueue?.Dispose();
         }
 
         private void DoStart()

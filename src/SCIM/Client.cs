@@ -62,6 +62,7 @@ namespace GarmeMex.SCIM
                         throw;
                     }
 
+                    exc.Response.Dispose();
                     logger.Error($"GET {path}: " + exc.Message.TrimEnd());
                     failedAttempts++;
                     if (failedAttempts < _options.MaxRetryCount)
