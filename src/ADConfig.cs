@@ -270,12 +270,12 @@ namespace GarmeMex
                    $"{bearerTokenSetting_}=" + (string.IsNullOrEmpty(BearerToken_) ? "<empty>" : "<not empty>") +
                    $";{dryRunSetting_}={DryRun_};" +
                    $"{usersFilterSetting_}={UsersFilter_};" +
-                   $"{updateEveryMins_}={UpdateEveryMins_};" +
+                   $"{updateEveryMinsSetting_}={UpdateEveryMins_};" +
                    $"{propertyLoginSetting_}={collectionToString(LoginNameADPropertyNames_)};" +
                    $"{propertyFirstNameSetting_}={collectionToString(FirstNameADPropertyNames_)};" +
                    $"{propertyMiddleNameSetting_}={collectionToString(MiddleNameADPropertyNames_)};" +
                    $"{propertyLastNameSetting_}={collectionToString(LastNameADPropertyNames_)};" +
-                   $"{propertyDisplayNameName_}={collectionToString(DisplayNameADPropertyNames_)};" +
+                   $"{propertyDisplayNameSetting_}={collectionToString(DisplayNameADPropertyNames_)};" +
                    $"{propertyTitleSetting_}={collectionToString(TitleADPropertyNames_)};" +
                    $"{propertyWorkMailSetting_}={collectionToString(WorkMailADPropertyNames_)};" +
                    $"{propertyMobilePhoneSetting_}={collectionToString(MobilePhoneADPropertyNames_)};" +
@@ -334,10 +334,10 @@ namespace GarmeMex
 
                 for (var i = 0; i < configFileLines.Length; i++)
                 {
-                    var _line = configFileLines[i];
+                    var rawLine = configFileLines[i];
                     // Trimming before the '#' check means indented comments are skipped too. The
                     // untrimmed text is kept for the warning message.
-                    var line = _line.Trim();
+                    var line = rawLine.Trim();
                     if (string.IsNullOrEmpty(line) || line.StartsWith("#"))
                     {
                         continue;
@@ -348,25 +348,25 @@ namespace GarmeMex
                     {
                         // Rejected lines are only warned about, with a 1-based line number, and
                         // they do not stop the load.
-                        logger.Warn($"Wrong line {i + 1}: {_line}");
+                        logger.Warn($"Wrong line {i + 1}: {rawLine}");
                         continue;
                     }
 
                     // Keys are upper-cased so that lookups ignore case: 'dryrun', 'DryRun' and
                     // 'DRYRUN' all land in one list. The value keeps its case.
-                    var tupleItem1 = tuple.Item1.ToUpper().Trim();
-                    var tupleItem2 = tuple.Item2.Trim();
+                    var key = tuple.Item1.ToUpper().Trim();
+                    var value = tuple.Item2.Trim();
 
-                    if (!dict.ContainsKey(tupleItem1))
+                    if (!dict.ContainsKey(key))
                     {
-                        dict.Add(tupleItem1, new List<string>());
+                        dict.Add(key, new List<string>());
                     }
 
                     // Repeated keys accumulate in file order. Whether the first or the last entry
                     // wins depends on the setter type.
-                    dict[tupleItem1].Add(tupleItem2);
+                    dict[key].Add(value);
 
-                    fileProperties.Add(tupleItem1);
+                    fileProperties.Add(key);
                 }
             }
             catch (Exception e)
@@ -382,14 +382,14 @@ namespace GarmeMex
             // BearerToken masks it in the read log.
             setValueFromDictionary(ref fileProperties, dict, adsPathSetting_, ref config._adsPath, false);
             setValueFromDictionary(ref fileProperties, dict, usersFilterSetting_, ref config.UsersFilter_, false);
-            setValueFromDictionary(ref fileProperties, dict, updateEveryMins_, ref config.UpdateEveryMins_);
+            setValueFromDictionary(ref fileProperties, dict, updateEveryMinsSetting_, ref config.UpdateEveryMins_);
             setValueFromDictionary(ref fileProperties, dict, bearerTokenSetting_, ref config.BearerToken_, true);
             setValueFromDictionary(ref fileProperties, dict, domainIdSetting_, ref config.DomainId_, false);
             setValueFromDictionary(ref fileProperties, dict, propertyLoginSetting_, ref config.LoginNameADPropertyNames_);
             setValueFromDictionary(ref fileProperties, dict, propertyFirstNameSetting_, ref config.FirstNameADPropertyNames_);
             setValueFromDictionary(ref fileProperties, dict, propertyMiddleNameSetting_, ref config.MiddleNameADPropertyNames_);
             setValueFromDictionary(ref fileProperties, dict, propertyLastNameSetting_, ref config.LastNameADPropertyNames_);
-            setValueFromDictionary(ref fileProperties, dict, propertyDisplayNameName_, ref config.DisplayNameADPropertyNames_);
+            setValueFromDictionary(ref fileProperties, dict, propertyDisplayNameSetting_, ref config.DisplayNameADPropertyNames_);
             setValueFromDictionary(ref fileProperties, dict, propertyTitleSetting_, ref config.TitleADPropertyNames_);
             setValueFromDictionary(ref fileProperties, dict, propertyWorkMailSetting_, ref config.WorkMailADPropertyNames_);
             setValueFromDictionary(ref fileProperties, dict, propertyMobilePhoneSetting_, ref config.MobilePhoneADPropertyNames_);
@@ -575,12 +575,12 @@ RequiredProperty = mail
         private static string adsPathPasswordSetting_ = "ADsPath.Password";
         private static string usersFilterSetting_ = "UsersFilter";
         private static string groupsFilterSetting_ = "GroupsFilter";
-        private static string updateEveryMins_ = "UpdateEveryMins";
+        private static string updateEveryMinsSetting_ = "UpdateEveryMins";
         private static string propertyLoginSetting_ = "PropertyLoginName";
         private static string propertyFirstNameSetting_ = "PropertyFirstName";
         private static string propertyMiddleNameSetting_ = "PropertyMiddleName";
         private static string propertyLastNameSetting_ = "PropertyLastName";
-        private static string propertyDisplayNameName_ = "PropertyDisplayName";
+        private static string propertyDisplayNameSetting_ = "PropertyDisplayName";
         private static string propertyTitleSetting_ = "PropertyTitle";
         private static string propertyWorkMailSetting_ = "PropertyWorkMail";
         private static string propertyMobilePhoneSetting_ = "PropertyMobilePhoneNumber";
