@@ -97,16 +97,16 @@ namespace GarmeMex
 
             if (Contacts != null)
             {
-                foreach (var u in Contacts)
+                foreach (var c in Contacts)
                 {
-                    if (u.AdContact == null || u.ScimContact?.Id == null)
+                    if (c.AdContact == null || c.ScimContact?.Id == null)
                     {
                         continue;
                     }
 
-                    if (u.AdContact.MemberOf?.Contains(groupDn) ?? false)
+                    if (c.AdContact.MemberOf?.Contains(groupDn) ?? false)
                     {
-                        ret.Add(u.ScimContact.Id);
+                        ret.Add(c.ScimContact.Id);
                     }
                 }
             }
@@ -173,12 +173,12 @@ namespace GarmeMex
             }
 
             // Rest of SCIM groups without match
-            var scimUsersWoAdMatch = scimGroups.ConvertAll<GroupsPair>(x => new GroupsPair(null, x));
+            var scimGroupsWoAdMatch = scimGroups.ConvertAll<GroupsPair>(x => new GroupsPair(null, x));
 
             var ret = new List<GroupsPair>();
             ret.AddRange(groupsWoScimMatch);
             ret.AddRange(adScimMatch);
-            ret.AddRange(scimUsersWoAdMatch);
+            ret.AddRange(scimGroupsWoAdMatch);
             return ret;
         }
 

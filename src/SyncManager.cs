@@ -124,7 +124,7 @@ namespace GarmeMex
         {
             int adGroupsAdded = 0;
             int scimGroupsRemoved = 0;
-            int scimGroupedUpdated = 0;
+            int scimGroupsUpdated = 0;
 
             foreach (var pair in data.Groups)
             {
@@ -139,7 +139,7 @@ namespace GarmeMex
                     bool updated = UpdateScimGroup(pair.AdGroup, pair.ScimGroup);
                     if (updated)
                     {
-                        scimGroupedUpdated++;
+                        scimGroupsUpdated++;
                     }
                 }
                 else if (pair.AdGroup == null && pair.ScimGroup != null)
@@ -152,7 +152,7 @@ namespace GarmeMex
                 }
             }
             logger.Info($"Groups: added {adGroupsAdded}, " +
-                $"removed {scimGroupsRemoved}, modified {scimGroupedUpdated}");
+                $"removed {scimGroupsRemoved}, modified {scimGroupsUpdated}");
         }
 
         private void ResolveMembership(SyncData data)
