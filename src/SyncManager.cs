@@ -209,7 +209,7 @@ namespace GarmeMex
                 {
                     Aliases = aliasesAndEmails.GetAliases()
                 };
-                user.AddSchema("urn:ietf:params:scim:schemas:extension:yandex360:2.0:User");
+                user.AddSchema(SchemaIdentifiers.Y360User);
             }
             logger.Info("Add user: " + ToString(user));
             return _scimClient.CreateResource<User>("Users", user);
@@ -409,7 +409,7 @@ namespace GarmeMex
                     Email = adGroup.Email
                 }
             };
-            scimGroup.Schemas.Add("urn:ietf:params:scim:schemas:extension:yandex360:2.0:Group");
+            scimGroup.Schemas.Add(SchemaIdentifiers.Y360Group);
             logger.Info("Add group: " + scimGroup.DisplayName + " (" + scimGroup.ExternalId + ")");
             return _scimClient.CreateResource<Group>("Groups", scimGroup);
         }
@@ -428,14 +428,14 @@ namespace GarmeMex
             if (!AreFieldsEqual(adGroup.Description, extension.Description))
             {
                 opsList.Add(new Operation(
-                    "replace", "urn:ietf:params:scim:schemas:extension:yandex360:2.0:Group.description", adGroup.Description));
+                    "replace", SchemaIdentifiers.Y360Group + ".description", adGroup.Description));
                 logBuilder.Add($"Description: {extension.Description} -> {adGroup.Description}");
             }
             string adEmailId = EmailParts.ExtractNameId(adGroup.Email);
             string scimEmailId = EmailParts.ExtractNameId(extension.Email);
             if (!string.Equals(adEmailId, scimEmailId, StringComparison.OrdinalIgnoreCase))
             {
-                opsList.Add(new Operation("replace", "urn:ietf:params:scim:schemas:extension:yandex360:2.0:Group.email", adEmailId));
+                opsList.Add(new Operation("replace", SchemaIdentifiers.Y360Group + ".email", adEmailId));
                 logBuilder.Add($"Email: {extension.Email} -> {adEmailId}");
             }
             bool? adDisplayFlag = adGroup.ParseDisplayFlag();
@@ -443,7 +443,7 @@ namespace GarmeMex
             {
                 if (extension.DisplayFlag == null || adDisplayFlag.Value != extension.DisplayFlag.Value)
                 {
-                    opsList.Add(new Operation("replace", "urn:ietf:params:scim:schemas:extension:yandex360:2.0:Group.displayFlag", adDisplayFlag));
+                    opsList.Add(new Operation("replace", SchemaIdentifiers.Y360Group + ".displayFlag", adDisplayFlag));
                     string jsonExtDisplayFlag = extension.DisplayFlag == null ? "null" : extension.DisplayFlag.ToString();
                     logBuilder.Add($"DisplayFlag: {jsonExtDisplayFlag} -> {adDisplayFlag}");
                 }
@@ -457,7 +457,7 @@ namespace GarmeMex
             {
                 Operations = opsList
             };
-            patchOp.Schemas.Add("urn:ietf:params:scim:schemas:extension:yandex360:2.0:Group");
+            patchOp.Schemas.Add(SchemaIdentifiers.Y360Group);
             _scimClient.UpdateResource("Groups", scimGroup.Id, patchOp);
             return true;
         }
@@ -511,7 +511,7 @@ namespace GarmeMex
             {
                 list.Add(new PhoneNumber()
                 {
-                    Type = "work",
+                    Type = PhoneNumber.Work,
                     Value = adUser.WorkPhoneNumber
                 });
             }
@@ -519,7 +519,7 @@ namespace GarmeMex
             {
                 list.Add(new PhoneNumber()
                 {
-                    Type = "mobile",
+                    Type = PhoneNumber.Mobile,
                     Value = adUser.MobilePhoneNumber
                 });
             }
@@ -527,7 +527,7 @@ namespace GarmeMex
             {
                 list.Add(new PhoneNumber()
                 {
-                    Type = "ip",
+                    Type = PhoneNumber.Ip,
                     Value = adUser.IpPhoneNumber
                 });
             }
@@ -542,7 +542,7 @@ namespace GarmeMex
                 list.Add(new PhoneNumber()
                 {
                     Primary = true,
-                    Type = "work",
+                    Type = PhoneNumber.Work,
                     Value = contact.WorkPhoneNumber
                 });
             }
@@ -552,7 +552,7 @@ namespace GarmeMex
                     .ConvertAll(x => new PhoneNumber()
                     {
                         Primary = false,
-                        Type = "work",
+                        Type = PhoneNumber.Work,
                         Value = x
                     }));
             }
@@ -561,7 +561,7 @@ namespace GarmeMex
                 list.Add(new PhoneNumber()
                 {
                     Primary = true,
-                    Type = "mobile",
+                    Type = PhoneNumber.Mobile,
                     Value = contact.MobilePhoneNumber
                 });
             }
@@ -571,7 +571,7 @@ namespace GarmeMex
                     .ConvertAll(x => new PhoneNumber()
                     {
                         Primary = false,
-                        Type = "mobile",
+                        Type = PhoneNumber.Mobile,
                         Value = x
                     }));
             }
@@ -580,7 +580,7 @@ namespace GarmeMex
                 list.Add(new PhoneNumber()
                 {
                     Primary = true,
-                    Type = "ip",
+                    Type = PhoneNumber.Ip,
                     Value = contact.IpPhoneNumber
                 });
             }
@@ -590,7 +590,7 @@ namespace GarmeMex
                     .ConvertAll(x => new PhoneNumber()
                     {
                         Primary = false,
-                        Type = "ip",
+                        Type = PhoneNumber.Ip,
                         Value = x
                     }));
             }
@@ -605,7 +605,7 @@ namespace GarmeMex
                 list.Add(new Email()
                 {
                     Primary = true,
-                    Type = "work",
+                    Type = Email.Work,
                     Value = contact.WorkMail
                 });
             }
@@ -620,7 +620,7 @@ namespace GarmeMex
                     list.Add(new Email()
                     {
                         Primary = false,
-                        Type = "work",
+                        Type = Email.Work,
                         Value = proxyAddress
                     });
                 }
@@ -774,7 +774,7 @@ namespace GarmeMex
                 string typeAndPref = x.Type;
                 if (string.IsNullOrEmpty(typeAndPref))
                 {
-                    typeAndPref = "work";
+                    typeAndPref = Email.Work;
                 }
                 if (x.Primary)
                 {

@@ -17,7 +17,7 @@ namespace GarmeMex.SCIM
         public Domain()
         {
             Schemas = new List<string>()
-                {"urn:ietf:params:scim:schemas:extension:yandex360:2.0:Domain"};
+                {SchemaIdentifiers.Y360Domain};
         }
     }
 }

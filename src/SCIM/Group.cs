@@ -18,14 +18,14 @@ namespace GarmeMex.SCIM
         [JsonProperty("schemas")]
         public List<string> Schemas { get; set; }
         [JsonProperty(
-            "urn:ietf:params:scim:schemas:extension:yandex360:2.0:Group",
+            SchemaIdentifiers.Y360Group,
             NullValueHandling = NullValueHandling.Ignore)]
         public Yandex360GroupExtension Yandex360Extension { get; set; }
 
         public Group()
         {
             Members = new List<GroupMember>();
-            Schemas = new List<string>() {"urn:ietf:params:scim:schemas:core:2.0:Group"};
+            Schemas = new List<string>() {SchemaIdentifiers.CoreGroup};
         }
     }
 

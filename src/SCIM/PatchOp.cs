@@ -10,7 +10,7 @@ namespace GarmeMex.SCIM
             Operations = new List<Operation>();
             Schemas = new List<string>()
             {
-                "urn:ietf:params:scim:api:messages:2.0:PatchOp"
+                SchemaIdentifiers.PatchOp
             };
         }
 

@@ -11,7 +11,7 @@ namespace GarmeMex.SCIM
             Emails = new List<Email>();
             PhoneNumbers = new List<PhoneNumber>();
             Schemas = new List<string>() {
-                "urn:ietf:params:scim:schemas:yandex360:2.0:SharedContact"
+                SchemaIdentifiers.Y360SharedContact
             };
         }
 

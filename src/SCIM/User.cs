@@ -9,7 +9,7 @@ namespace GarmeMex.SCIM
         {
             Name = new Name();
             Emails = new List<Email>();
-            Schemas = new List<string>() {"urn:ietf:params:scim:schemas:core:2.0:User"};
+            Schemas = new List<string>() {SchemaIdentifiers.CoreUser};
         }
 
         [JsonProperty("id", NullValueHandling = NullValueHandling.Ignore)]
@@ -31,11 +31,11 @@ namespace GarmeMex.SCIM
         [JsonProperty("title", NullValueHandling = NullValueHandling.Ignore)]
         public string Title { get; set; }
         [JsonProperty(
-            "urn:ietf:params:scim:schemas:extension:yandex360:2.0:User",
+            SchemaIdentifiers.Y360User,
             NullValueHandling = NullValueHandling.Ignore)]
         public Yandex360UserExtension Yandex360Extension { get; set; }
         [JsonProperty(
-            "urn:ietf:params:scim:schemas:extension:enterprise:2.0:User",
+            SchemaIdentifiers.EnterpriseUser,
             NullValueHandling = NullValueHandling.Ignore)]
         public EnterpriseUserExtension EnterpriseExtension { get; set; }
         [JsonProperty("schemas")]
