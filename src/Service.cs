@@ -79,7 +79,7 @@ namespace GarmeMex
 
         protected override void OnStart(string[] args)
         {
-            System.IO.Directory.CreateDirectory(ServiceSettings.DefaultAppDataPath());
+            Directory.CreateDirectory(ServiceSettings.DefaultAppDataPath());
             // Environment.GetCommandLineArgs returns the process command line, with the executable
             // at index 0. The args passed to OnStart are the service start parameters and are not
             // parsed here.
@@ -223,7 +223,7 @@ namespace GarmeMex
         private void OnSyncFinished(object sender, EventArgs e)
         {
             _retrySyncTimer?.Close();
-            System.TimeSpan period = System.TimeSpan.FromMinutes(_config.UpdateEveryMins_);
+            TimeSpan period = TimeSpan.FromMinutes(_config.UpdateEveryMins_);
             _retrySyncTimer = new Timer(period.TotalMilliseconds);
             _retrySyncTimer.AutoReset = false;
             _retrySyncTimer.Elapsed += OnRetrySyncTimer;

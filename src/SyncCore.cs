@@ -38,15 +38,14 @@ namespace GarmeMex
 
                 var adProvider = new AD.DataProvider(_config, cancelToken);
                 var adTask = adProvider.GetDataSnapshotAsync();
-                var scimProvider = new GarmeMex.SCIM.DataProvider(_config, cancelToken);
+                var scimProvider = new SCIM.DataProvider(_config, cancelToken);
                 var scimTask = scimProvider.GetDataSnapshotAsync();
-                var taskArray = new Task[] { adTask, scimTask };
-                Task.WaitAll(taskArray);
+                Task.WaitAll(adTask, scimTask);
 
                 var syncData = new SyncData(this._config, cancelToken);
                 syncData.Process(adTask.Result, scimTask.Result);
 
-                var syncManager = new GarmeMex.SyncManager(this._config, cancelToken);
+                var syncManager = new SyncManager(this._config, cancelToken);
                 syncManager.Execute(syncData);
 
                 logger.Info("Sync completed");

@@ -13,23 +13,23 @@ namespace GarmeMex
 
     public sealed class UpdateManager : IDisposable
     {
-        public static string TempFolder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "A30F01C0-637B-47CC-9E3B-DB50E0967B5B");
-        public static readonly string TargetFilePath = System.IO.Path.Combine(TempFolder, "GarmeMexSetup.msi");
-        private static readonly GarmeMex.Logger logger = new GarmeMex.Logger("UPDATE_MANAGER");
+        public static string TempFolder = Path.Combine(Path.GetTempPath(), "A30F01C0-637B-47CC-9E3B-DB50E0967B5B");
+        public static readonly string TargetFilePath = Path.Combine(TempFolder, "GarmeMexSetup.msi");
+        private static readonly Logger logger = new Logger("UPDATE_MANAGER");
 
         private readonly bool _allowAlphaBuilds;
-        private readonly GarmeMex.IHttpClient _httpClient;
+        private readonly IHttpClient _httpClient;
         private readonly string _restUrlForUpdate;
 
-        private GarmeMex.SimpleTaskQueue _taskQueue;
+        private SimpleTaskQueue _taskQueue;
         private System.Timers.Timer _updateCheckTimer;
 
         public event EventHandler<AppUpdateAvailableArgs> AppUpdateAvailable;
 
-        public UpdateManager(bool allowAlphaBuilds, string restUrlForUpdate, GarmeMex.IHttpClient httpClient = null)
+        public UpdateManager(bool allowAlphaBuilds, string restUrlForUpdate, IHttpClient httpClient = null)
         {
             _restUrlForUpdate = restUrlForUpdate;
-            _httpClient = httpClient ?? new GarmeMex.HttpClient();
+            _httpClient = httpClient ?? new HttpClient();
             _allowAlphaBuilds = allowAlphaBuilds;
         }
 
@@ -38,7 +38,7 @@ namespace GarmeMex
             if (_taskQueue != null)
                 return;
 
-            _taskQueue = new GarmeMex.SimpleTaskQueue("UpdateManager.Work");
+            _taskQueue = new SimpleTaskQueue("UpdateManager.Work");
             _taskQueue.AddTask(DoStart);
         }
 
@@ -70,7 +70,7 @@ namespace GarmeMex
         {
             var url = $"{_restUrlForUpdate}?build={(_allowAlphaBuilds ? "alpha" : "stable")}";
             var request = _httpClient.CreateRequest(url);
-            request.UserAgent = GarmeMex.ServiceSettings.UserAgent();
+            request.UserAgent = ServiceSettings.UserAgent();
             request.Method = "GET";
 
             try
@@ -78,7 +78,7 @@ namespace GarmeMex
                 string body;
                 using (var response = request.GetResponse())
                 {
-                    body = new System.IO.StreamReader(response.GetResponseStream()).ReadToEnd();
+                    body = new StreamReader(response.GetResponseStream()).ReadToEnd();
                     int httpStatus = (int)response.StatusCode;
                     if (httpStatus < 200 || httpStatus > 299)
                     {
@@ -107,7 +107,7 @@ namespace GarmeMex
                     return;
                 }
 
-                if (GarmeMex.ServiceSettings.Version() >= newVersion)
+                if (ServiceSettings.Version() >= newVersion)
                 {
                     return;
                 }

@@ -26,7 +26,7 @@ namespace GarmeMex.SCIM
             {
                 try
                 {
-                    var parameters = System.Web.HttpUtility.ParseQueryString(string.Empty);
+                    var parameters = HttpUtility.ParseQueryString(string.Empty);
                     parameters.Add("startIndex", startIndexParam.ToString());
                     parameters.Add("count", count.ToString());
                     var uri = new Uri(_options.BaseUri, $"{path}?{parameters}");
@@ -109,7 +109,7 @@ namespace GarmeMex.SCIM
                         return default(T);
                     }
 
-                    string formatted = JObject.Parse(body).ToString(Newtonsoft.Json.Formatting.None);
+                    string formatted = JObject.Parse(body).ToString(Formatting.None);
 
                     logger.Verbose($"Add {path}: Result code: {httpStatus}; body: {formatted}");
                     return JsonConvert.DeserializeObject<T>(body);
@@ -161,7 +161,7 @@ namespace GarmeMex.SCIM
                         return false;
                     }
 
-                    string formatted = JObject.Parse(body).ToString(Newtonsoft.Json.Formatting.None);
+                    string formatted = JObject.Parse(body).ToString(Formatting.None);
 
                     logger.Verbose($"Update {path}: Result code: {httpStatus}; body: {formatted}");
                 }
@@ -217,7 +217,7 @@ namespace GarmeMex.SCIM
 
         private void AddHeaders(IHttpRequest request, bool setContentType)
         {
-            request.UserAgent = GarmeMex.ServiceSettings.UserAgent();
+            request.UserAgent = ServiceSettings.UserAgent();
             request.Headers["Authorization"] = "Bearer " + _options.Token;
             request.Headers["X-Request-ID"] = Guid.NewGuid().ToString();
             if (setContentType)
