@@ -1,6 +1,5 @@
 using System;
 using System.ServiceProcess;
-using Newtonsoft.Json;
 
 namespace GarmeMex
 {

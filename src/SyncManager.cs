@@ -475,7 +475,7 @@ namespace GarmeMex
         {
             int membersAdded = 0;
             int membersRemoved = 0;
-            while ((addMembersList.Any() || removeMembersList.Any()))
+            while (addMembersList.Any() || removeMembersList.Any())
             {
                 var patchOp = new PatchOp();
                 int ops = _maxGroupMembersChangePerRequest;
